@@ -1,0 +1,5 @@
+namespace EvtaRio.Security;
+
+public partial class App : System.Windows.Application
+{
+}
