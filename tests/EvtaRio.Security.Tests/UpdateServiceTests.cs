@@ -11,7 +11,7 @@ public class UpdateServiceTests
     [InlineData("1.1.0", "1.0.0", true)]
     [InlineData("1.10.0", "1.9.0", true)]
     [InlineData("1.0.0", "1.0.0", false)]
-    [InlineData("1.0", "1.0.0", false)]
+    [InlineData("1.0.0.0", "1.0.0", false)]
     [InlineData("0.9.9", "1.0.0", false)]
     [InlineData("", "1.0.0", false)]
     [InlineData("latest", "1.0.0", false)]
