@@ -42,7 +42,10 @@ public sealed class WorkspaceServer : IAsyncDisposable
         var server = new WorkspaceServer(app, settings.GetValue("PairingCodes", 3));
         var siteName = settings["SiteName"] ?? "Harbourline Tech test workspace";
         var installer = settings["UpdateInstaller"];
+        var installerName = Path.GetFileName(installer);
         var installerSha256 = string.IsNullOrEmpty(installer) ? null : Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(installer)));
+        var updateVersion = settings["UpdateVersion"];
+        var offersUpdate = installerSha256 is not null && !string.IsNullOrEmpty(updateVersion);
 
         app.MapPost("/api/agent/pair", (JsonElement request) =>
         {
@@ -68,15 +71,14 @@ public sealed class WorkspaceServer : IAsyncDisposable
             }
 
             Console.WriteLine($"Report from {Text(report, "deviceName")}: {report.GetProperty("health")}");
-            var offersUpdate = installerSha256 is not null && !string.IsNullOrEmpty(settings["UpdateVersion"]);
             return Results.Ok(new
             {
                 subscription,
                 update = offersUpdate
                     ? new
                     {
-                        latestVersion = settings["UpdateVersion"],
-                        downloadUrl = $"{context.Request.Scheme}://{context.Request.Host}/downloads/{Uri.EscapeDataString(Path.GetFileName(installer)!)}",
+                        latestVersion = updateVersion,
+                        downloadUrl = $"{context.Request.Scheme}://{context.Request.Host}/downloads/{Uri.EscapeDataString(installerName!)}",
                         sha256 = installerSha256
                     }
                     : null
@@ -96,7 +98,7 @@ public sealed class WorkspaceServer : IAsyncDisposable
         });
 
         app.MapGet("/downloads/{name}", (string name) =>
-            installer is not null && name == Path.GetFileName(installer) ? Results.File(installer, "application/octet-stream", name) : Results.NotFound());
+            installer is not null && name == installerName ? Results.File(installer, "application/octet-stream", name) : Results.NotFound());
 
         await app.StartAsync();
         Console.WriteLine($"Workspace stand-in listening on {server.Url}");
