@@ -705,6 +705,7 @@ public partial class MainWindow : Window
         {
             ActionResultText.Foreground = _red;
             ActionResultText.Text = "Windows could not complete that action: " + exception.Message;
+            ScheduleNextAutomaticCheck();
         }
         finally
         {
@@ -789,10 +790,11 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            // Reverts the checkbox to the system's actual startup state. The flag stops this
-            // change from re-entering the handler.
+            // Reverts the setting and the checkbox to the system's actual startup state. The flag
+            // stops this change from re-entering the handler.
+            _settings.StartWithWindows = _startupService.IsEnabled();
             _loadingSettings = true;
-            StartWithWindowsCheckBox.IsChecked = _startupService.IsEnabled();
+            StartWithWindowsCheckBox.IsChecked = _settings.StartWithWindows;
             _loadingSettings = false;
             ActionResultText.Foreground = _red;
             ActionResultText.Text = "Windows startup could not be changed: " + exception.Message;
@@ -882,7 +884,10 @@ public partial class MainWindow : Window
             {
                 // If the pairing cannot be saved, the server registration is undone on a
                 // best-effort basis so no device is left that this PC cannot use. Its own failure
-                // is ignored. The rethrow reports the original save error as a pairing failure.
+                // is ignored. Clearing the token leaves this PC unpaired in memory as well. The
+                // rethrow reports the original save error as a pairing failure.
+                _settings.CloudTokenProtected = "";
+                _settings.CloudMonitoringEnabled = false;
                 try { await _cloudMonitoringService.UnpairAsync(serverUrl, result.DeviceToken, deviceId); }
                 catch { }
                 throw;
