@@ -547,7 +547,7 @@ public partial class MainWindow : Window
         _monitoringTimer.Interval = TimeSpan.FromMinutes(_settings.CheckIntervalMinutes);
         _monitoringTimer.Start();
         // Shows the time computed from the interval just applied. For example, a check finishing
-        // at 14:05 with 30 minutes shows 15:35... no: 14:35.
+        // at 14:05 with 30 minutes shows 14:35.
         NextCheckText.Text = $"Next automatic check: {DateTime.Now.Add(_monitoringTimer.Interval):HH:mm}";
     }
 
